@@ -1,0 +1,97 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+class Restarter
+{
+    static void Initialize()
+    {
+        Console.CursorVisible = false;
+        Console.Title = "SnowLight V3 Auto-Restarter";
+        Console.ForegroundColor = ConsoleColor.Yellow;
+        Console.Write("[");
+        string date = DateTime.Now.ToString();
+        Console.Write(date + "] ");
+        Console.ForegroundColor = ConsoleColor.Cyan;
+        Console.WriteLine("Comprobando que exista el emulador...");
+        Console.ForegroundColor = ConsoleColor.Yellow;
+        Console.Write("[");
+        string date1 = DateTime.Now.ToString();
+        Console.Write(date1 + "] ");
+        Console.ForegroundColor = ConsoleColor.Cyan;
+        Console.Write("Iniciando SnowLight V3...");
+        Console.WriteLine();
+
+        Restart();
+    }
+
+    static void Error()
+    {
+        Console.Beep();
+        Console.ForegroundColor = ConsoleColor.Yellow;
+        Console.Write("[");
+        string date = DateTime.Now.ToString();
+        Console.Write(date + "] ");
+        Console.ForegroundColor = ConsoleColor.Red;
+        Console.Write("SnowLight V3 no fue encontrado, coloca el Restarter en la carpeta en la que se encuentre el .exe de SnowLight");
+        // Keeps the process alive so the message stays on screen.
+        while (true)
+        {
+        }
+        
+    }
+
+    static void Main()
+    {
+        Initialize();
+    }
+
+    static void Restart()
+    {
+        try
+        {
+            var MyProc = new Process();
+            // A relative name, so it resolves against the current working directory and the server
+            // must sit there.
+            MyProc.StartInfo.FileName = "snowlight v3.exe";
+            MyProc.Start();
+            // Blocks until the server exits; a crash and a normal close are treated the same,
+            // since the exit code is never read.
+            MyProc.WaitForExit();
+            Console.ForegroundColor = ConsoleColor.Yellow;
+            Console.Write("[");
+            string date = DateTime.Now.ToString();
+            Console.Write(date + "] ");
+            Console.ForegroundColor = ConsoleColor.Green;
+            Console.Write("SnowLight V3 se ha cerrado, reiniciando...\n");
+            StreamWriter s;
+            // Creates the log on the first run and appends on later runs, so earlier entries are
+            // kept.
+            if (!File.Exists("RestarterLog.ini"))
+            {
+                s = new StreamWriter("RestarterLog.ini");
+            }
+            else
+            {
+                s = File.AppendText("RestarterLog.ini");
+            }
+            string date1 = DateTime.Now.ToString();
+
+            s.WriteLine("[" + date1 + "]SnowLight V3 Cayó o fue cerrado");
+            s.Close();
+            Console.Beep();
+
+            // Each restart is a nested call, so the cycle only ends when an exception reaches the
+            // catch below.
+            Restart();
+        }
+        catch (Exception)
+        {
+            // Any exception in the try block ends up here, including a failure while writing the
+            // log.
+            Error();
+        }
+
+   
+    }  
+}
