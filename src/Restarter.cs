@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 
@@ -50,45 +51,46 @@ class Restarter
     {
         try
         {
-            var MyProc = new Process();
-            // A relative name, so it resolves against the current working directory and the server
-            // must sit there.
-            MyProc.StartInfo.FileName = "snowlight v3.exe";
-            MyProc.Start();
-            // Blocks until the server exits; a crash and a normal close are treated the same,
-            // since the exit code is never read.
-            MyProc.WaitForExit();
-            Console.ForegroundColor = ConsoleColor.Yellow;
-            Console.Write("[");
-            string date = DateTime.Now.ToString();
-            Console.Write(date + "] ");
-            Console.ForegroundColor = ConsoleColor.Green;
-            Console.Write("SnowLight V3 se ha cerrado, reiniciando...\n");
-            StreamWriter s;
-            // Creates the log on the first run and appends on later runs, so earlier entries are
-            // kept.
-            if (!File.Exists("RestarterLog.ini"))
+            // Each restart is one more turn of this loop, so the cycle only ends when an exception
+            // reaches the catch below.
+            while (true)
             {
-                s = new StreamWriter("RestarterLog.ini");
-            }
-            else
-            {
-                s = File.AppendText("RestarterLog.ini");
-            }
-            string date1 = DateTime.Now.ToString();
+                using var MyProc = new Process();
+                // A relative name, so it resolves against the current working directory and the server
+                // must sit there.
+                MyProc.StartInfo.FileName = "snowlight v3.exe";
+                MyProc.Start();
+                // Blocks until the server exits; a crash and a normal close are treated the same,
+                // since the exit code is never read.
+                MyProc.WaitForExit();
+                Console.ForegroundColor = ConsoleColor.Yellow;
+                Console.Write("[");
+                string date = DateTime.Now.ToString();
+                Console.Write(date + "] ");
+                Console.ForegroundColor = ConsoleColor.Green;
+                Console.Write("SnowLight V3 se ha cerrado, reiniciando...\n");
+                StreamWriter s;
+                // Creates the log on the first run and appends on later runs, so earlier entries are
+                // kept.
+                if (!File.Exists("RestarterLog.ini"))
+                {
+                    s = new StreamWriter("RestarterLog.ini");
+                }
+                else
+                {
+                    s = File.AppendText("RestarterLog.ini");
+                }
+                string date1 = DateTime.Now.ToString();
 
-            s.WriteLine("[" + date1 + "]SnowLight V3 Cayó o fue cerrado");
-            s.Close();
-            Console.Beep();
-
-            // Each restart is a nested call, so the cycle only ends when an exception reaches the
-            // catch below.
-            Restart();
+                s.WriteLine("[" + date1 + "]SnowLight V3 Cayó o fue cerrado");
+                s.Close();
+                Console.Beep();
+            }
         }
-        catch (Exception)
+        catch (Win32Exception)
         {
-            // Any exception in the try block ends up here, including a failure while writing the
-            // log.
+            // Only a failure to start the server ends up here; any other error, such as one while
+            // writing the log, is left to show itself.
             Error();
         }
 

@@ -20,11 +20,12 @@ public class RestarterTests
         return dir;
     }
 
-    // Runs the built program in dir, as a user would, reading its output as characters until done
+    // Runs the built program in dir, as a user would but on a 512 KiB stack, so that a stack that
+    // grows with each restart runs out in seconds, reading its output as characters until done
     // holds or 20 seconds pass; then says whether it had exited and stops it with its child.
     static (string Output, bool Exited) Run(string dir, Func<string, bool> done)
     {
-        var info = new ProcessStartInfo("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "Restarter.dll") })
+        var info = new ProcessStartInfo("sh", new[] { "-c", "ulimit -s 512 && exec dotnet \"$0\"", Path.Combine(AppContext.BaseDirectory, "Restarter.dll") })
         {
             WorkingDirectory = dir,
             RedirectStandardOutput = true,
@@ -59,6 +60,20 @@ public class RestarterTests
         int closed = output.IndexOf("se ha cerrado, reiniciando...");
         Assert.InRange(output.IndexOf(EmulatorLine), 0, closed);
         Assert.Contains(EmulatorLine, output.Substring(closed));
+    }
+
+    [Fact]
+    public void KeepsRestartingAnEmulatorThatExitsAtOnce()
+    {
+        string dir = Folder(false), emulator = Path.Combine(dir, Emulator);
+        File.WriteAllText(emulator, "#!/bin/sh\n");
+        File.SetUnixFileMode(emulator, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        bool manyRestarts(string text) => text.Split("reiniciando").Length > 5000;
+
+        var (output, exited) = Run(dir, manyRestarts);
+
+        Assert.False(exited);
+        Assert.True(manyRestarts(output));
     }
 
     [Fact]
