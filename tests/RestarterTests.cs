@@ -65,9 +65,8 @@ public class RestarterTests
     [Fact]
     public void KeepsRestartingAnEmulatorThatExitsAtOnce()
     {
-        string dir = Folder(false), emulator = Path.Combine(dir, Emulator);
-        File.WriteAllText(emulator, "#!/bin/sh\n");
-        File.SetUnixFileMode(emulator, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        string dir = Folder(true);
+        File.WriteAllText(Path.Combine(dir, Emulator), "#!/bin/sh\n");
         bool manyRestarts(string text) => text.Split("reiniciando").Length > 5000;
 
         var (output, exited) = Run(dir, manyRestarts);
