@@ -55,14 +55,14 @@ class Restarter
             // reaches the catch below.
             while (true)
             {
-                using var MyProc = new Process();
+                using var server = new Process();
                 // A relative name, so it resolves against the current working directory and the server
                 // must sit there.
-                MyProc.StartInfo.FileName = "snowlight v3.exe";
-                MyProc.Start();
+                server.StartInfo.FileName = "snowlight v3.exe";
+                server.Start();
                 // Blocks until the server exits; a crash and a normal close are treated the same,
                 // since the exit code is never read.
-                MyProc.WaitForExit();
+                server.WaitForExit();
                 Console.ForegroundColor = ConsoleColor.Yellow;
                 Console.Write("[");
                 string date = DateTime.Now.ToString();
