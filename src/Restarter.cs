@@ -69,21 +69,21 @@ class Restarter
                 Console.Write(date + "] ");
                 Console.ForegroundColor = ConsoleColor.Green;
                 Console.Write("SnowLight V3 se ha cerrado, reiniciando...\n");
-                StreamWriter s;
+                StreamWriter log;
                 // Creates the log on the first run and appends on later runs, so earlier entries are
                 // kept.
                 if (!File.Exists("RestarterLog.ini"))
                 {
-                    s = new StreamWriter("RestarterLog.ini");
+                    log = new StreamWriter("RestarterLog.ini");
                 }
                 else
                 {
-                    s = File.AppendText("RestarterLog.ini");
+                    log = File.AppendText("RestarterLog.ini");
                 }
                 string date1 = DateTime.Now.ToString();
 
-                s.WriteLine("[" + date1 + "]SnowLight V3 Cayó o fue cerrado");
-                s.Close();
+                log.WriteLine("[" + date1 + "]SnowLight V3 Cayó o fue cerrado");
+                log.Close();
                 Console.Beep();
             }
         }
