@@ -17,8 +17,8 @@ class Restarter
         Console.WriteLine("Comprobando que exista el emulador...");
         Console.ForegroundColor = ConsoleColor.Yellow;
         Console.Write("[");
-        string date1 = DateTime.Now.ToString();
-        Console.Write(date1 + "] ");
+        string startDate = DateTime.Now.ToString();
+        Console.Write(startDate + "] ");
         Console.ForegroundColor = ConsoleColor.Cyan;
         Console.Write("Iniciando SnowLight V3...");
         Console.WriteLine();
@@ -80,9 +80,9 @@ class Restarter
                 {
                     log = File.AppendText("RestarterLog.ini");
                 }
-                string date1 = DateTime.Now.ToString();
+                string logDate = DateTime.Now.ToString();
 
-                log.WriteLine("[" + date1 + "]SnowLight V3 Cayó o fue cerrado");
+                log.WriteLine("[" + logDate + "]SnowLight V3 Cayó o fue cerrado");
                 log.Close();
                 Console.Beep();
             }
